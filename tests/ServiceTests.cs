@@ -65,10 +65,10 @@ namespace FEATHERwatcher.Tests
 				string recorderLog = run.RecorderLog();
 				Process tvrman = run.StandIn("TvrMan");
 				run.Start();
-				run.Append(recorderLog, Finished);
 				var sw = Stopwatch.StartNew();
 				run.AppendUntil(run.FeatherLog, "FEATHERの予約動作終了を検出しました。", Finished);
 				long detected = sw.ElapsedMilliseconds;
+				run.Append(recorderLog, Finished);
 				Assert.True(ServiceRun.Until(() => run.Has("実行中のFEATHERは見つかりませんでした。"), 20000));
 				Assert.InRange(sw.ElapsedMilliseconds - detected, 9000, 20000);
 				Assert.DoesNotContain(run.Events(), e => e.Contains("Recording Manager"));
