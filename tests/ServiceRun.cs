@@ -1,10 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using FEATHERwatcher;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -19,7 +19,7 @@ namespace FEATHERwatcher.Tests
 	{
 		public readonly string Dir = Path.Combine(Path.GetTempPath(), "fw-" + Guid.NewGuid().ToString("N"));
 		public Process Host;
-		readonly System.Collections.Generic.List<Process> standIns = new System.Collections.Generic.List<Process>();
+		readonly List<Process> standIns = new List<Process>();
 
 		public ServiceRun() { Directory.CreateDirectory(Dir); }
 
@@ -58,8 +58,6 @@ namespace FEATHERwatcher.Tests
 			psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Dir;
 			psi.EnvironmentVariables["TMPDIR"] = Dir;
 			Host = Process.Start(psi);
-			Host.OutputDataReceived += (s, e) => {};
-			Host.ErrorDataReceived += (s, e) => {};
 			Host.BeginOutputReadLine();
 			Host.BeginErrorReadLine();
 			Assert.True(Until(() => File.Exists(Lock) && new FileInfo(Lock).Length > 0, 20000), "no lock file");

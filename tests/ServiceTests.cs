@@ -48,12 +48,11 @@ namespace FEATHERwatcher.Tests
 				Process feather = run.StandIn("CDVR");
 				run.StandIn("TvrMan");
 				run.Start();
-				var sw = Stopwatch.StartNew();
 				run.AppendUntil(recorderLog, "Recording Managerの予約動作終了を検出しました。", Finished);
+				var sw = Stopwatch.StartNew();
 				run.Append(run.FeatherLog, Finished);
-				long detected = sw.ElapsedMilliseconds;
 				Assert.True(ServiceRun.Until(() => run.Has("Recording Managerを強制終了しました。"), 15000));
-				Assert.InRange(sw.ElapsedMilliseconds - detected, 2500, 15000);
+				Assert.InRange(sw.ElapsedMilliseconds, 2500, 15000);
 				Assert.DoesNotContain(run.Events(), e => e.Contains("FEATHER"));
 				Assert.False(feather.HasExited);
 			}
@@ -65,12 +64,11 @@ namespace FEATHERwatcher.Tests
 				string recorderLog = run.RecorderLog();
 				Process tvrman = run.StandIn("TvrMan");
 				run.Start();
-				var sw = Stopwatch.StartNew();
 				run.AppendUntil(run.FeatherLog, "FEATHERの予約動作終了を検出しました。", Finished);
-				long detected = sw.ElapsedMilliseconds;
+				var sw = Stopwatch.StartNew();
 				run.Append(recorderLog, Finished);
 				Assert.True(ServiceRun.Until(() => run.Has("実行中のFEATHERは見つかりませんでした。"), 20000));
-				Assert.InRange(sw.ElapsedMilliseconds - detected, 9000, 20000);
+				Assert.InRange(sw.ElapsedMilliseconds, 9000, 20000);
 				Assert.DoesNotContain(run.Events(), e => e.Contains("Recording Manager"));
 				Assert.False(tvrman.HasExited);
 			}
