@@ -14,6 +14,7 @@ namespace FEATHERwatcher
 		string		StrLogFilePath;
 		string		StrLogFileName;
 		int			Sleeptime_Before_Kill;
+		int			nBusy;		// 処理中なら 1
 
 		public ObjectWatcher(EventLog eventLog_t, int nSleepTime) {
 			this.eventLog = eventLog_t;
@@ -42,6 +43,11 @@ namespace FEATHERwatcher
  
 		public virtual void OnStop()
 		{
+			// 監視をやめる
+			if (watcher != null) {
+				watcher.EnableRaisingEvents	= false;
+				watcher.Dispose();
+			}
 		}
 
 		protected virtual void GetLogFileInfo() {}
@@ -52,6 +58,10 @@ namespace FEATHERwatcher
 		// ログファイル更新を検知してイベントが発生した時
 		private void OnLogChanged(object source, FileSystemEventArgs e)
 		{
+			// 1回の書き込みで重なったイベントは、処理中のものにまとめる
+			if (Interlocked.Exchange(ref nBusy, 1) == 1) {
+				return;
+			}
 			// ファイルが更新されたら、ログの最終行を取得して、その行からプロセス終了を探す
 			switch (GetTargetProcState()) {
 				case (int)Constants.TargetProcState.STATE_FINISH:
@@ -88,6 +98,7 @@ namespace FEATHERwatcher
 					eventLog.WriteEntry(GetEventLogString(Constants.STR_LogOpenError));
 					break;
 			}
+			nBusy = 0;
 			return;
 		}
 

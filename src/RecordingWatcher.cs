@@ -21,6 +21,7 @@ namespace FEATHERwatcher
 				return "";
 			}
 			String		str	= rk.GetValue(Constants.STR_Rec_FilePathName) as string;
+			rk.Close();
 			return str == null ? "" : str;
 		}
 

@@ -33,12 +33,18 @@ namespace FEATHERwatcher
 			bEnabled		= rk_F == null || ((int)rk_F.GetValue(Constants.STR_FeatherWatcher_Disabled, 0)) == 0;
 			// The default is 10000 ms, so 10 s from the finish line to the kill.
 			nSleepTime		= rk_F == null ? 10000 : (int)rk_F.GetValue(Constants.STR_FeatherWatcher_SleepTime_Before_Kill, 10000);
+			if (rk_F != null) {
+				rk_F.Close();
+			}
 			RegistryKey	rk_R	= Registry.LocalMachine.OpenSubKey(Constants.STR_FeatherWatcher_RecMgrKey);
 			// The recorder watcher is the opposite: off unless its key exists and "Disabled" is
 			// explicitly 0.
 			bRecorderEnabled	= rk_R != null && ((int)rk_R.GetValue(Constants.STR_FeatherWatcher_Disabled, 1)) == 0;
 			// The default is 40000 ms, so a 40 s wait before killing the recorder manager.
 			nSleepTime_Rec	= rk_R == null ? 40000 : (int)rk_R.GetValue(Constants.STR_FeatherWatcher_SleepTime_Before_Kill, 40000);
+			if (rk_R != null) {
+				rk_R.Close();
+			}
 			// A null watcher is skipped in OnStart and OnStop, so disabled watchers cost nothing.
 			if (bEnabled) {
 				fwatcher	= new FeatherWatcher(eventLog1, nSleepTime);
