@@ -110,12 +110,12 @@ namespace FEATHERwatcher
 			// ログファイルのパスを取得する
 			String strLogFilePath	= StrLogFilePath + @"\" + StrLogFileName;
 			// 一時コピーファイル名を生成する
-			String strTempDevFile	= strLogFilePath + Constants.STR_LogFileNameTempAppend;
+			String strTempLogFile	= strLogFilePath + Constants.STR_LogFileNameTempAppend;
 
 			// ログファイルを一時ファイルとしてコピーする
 			try {
 				// Reads a copy rather than the live log; an existing copy is overwritten.
-				File.Copy(strLogFilePath, strTempDevFile, true);
+				File.Copy(strLogFilePath, strTempLogFile, true);
 			}
 			catch (Exception ex) {
 				eventLog.WriteEntry(ex.Message);
@@ -123,11 +123,11 @@ namespace FEATHERwatcher
 			}
 
 			// 一時ファイルをシフトJISで開いて、テキストを取り出す
-			String	strDevLog;
+			String	strLogText;
 			try {
 				// Code page 932 (Shift_JIS) is the encoding the log text is decoded with.
-				using(StreamReader objReader = new StreamReader(strTempDevFile, Encoding.GetEncoding(932))) {
-					strDevLog = objReader.ReadToEnd();
+				using(StreamReader objReader = new StreamReader(strTempLogFile, Encoding.GetEncoding(932))) {
+					strLogText = objReader.ReadToEnd();
 				}
 			}
 			catch (Exception objExp) {
@@ -141,7 +141,7 @@ namespace FEATHERwatcher
 				// "a:x\r\nb:終了しました\r\n", the last ":" comes before the phrase, so FINISH. A
 				// missing phrase gives -1, which never exceeds the header index, so an empty log
 				// is never finished.
-				if (strDevLog.LastIndexOf(Constants.STR_LogString_LineHeader) < strDevLog.LastIndexOf(str)) {
+				if (strLogText.LastIndexOf(Constants.STR_LogString_LineHeader) < strLogText.LastIndexOf(str)) {
 					return (int)Constants.TargetProcState.STATE_FINISH;
 				}
 			}
