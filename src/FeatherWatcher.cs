@@ -11,11 +11,11 @@ namespace FEATHERwatcher
 
 		// ログファイル名を取得する
 		protected override string GetLogFileName() {
-			// Watched in the temp folder of the account the service runs as.
 			return Constants.STR_LogFileName;
 		}
 		// ログファイルのパスを取得する
 		protected override string GetLogFilePath() {
+			// Watched in the temp folder of the account the service runs as.
 			return Path.GetTempPath();
 		}
 
